@@ -1,0 +1,18 @@
+using System;
+using System.Windows.Forms;
+
+namespace MultiIpFetch
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            // These settings must precede creating the first window to take effect.
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Form1());
+        }
+    }
+}
