@@ -67,6 +67,9 @@ namespace MultiIpFetch
 
         // ---- UI state --------------------------------------------------------
         // Her cihaz için: cihaz grubu kutusu içindeki durum etiketi + 32 LED paneli
+        /// <summary>
+        /// Indicator panels and status label for one device's display.
+        /// </summary>
         private class DeviceUi
         {
             public Label StatusLabel = null!;
@@ -516,6 +519,9 @@ namespace MultiIpFetch
         }
 
         // A single fetch result (one GET)
+        /// <summary>
+        /// Holds one device's poll outcome; Index ties it back to the device's position.
+        /// </summary>
         private class FetchResult
         {
             /// <summary>
