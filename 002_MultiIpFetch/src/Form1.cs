@@ -106,6 +106,14 @@ namespace MultiIpFetch
         public Form1()
         {
             InitializeComponent();
+            // MULTIIPFETCH_IPLIST ayarlıysa (virgülle ayrılmış adresler) listedeki adreslerin yerine geçer.
+            string? ipListSetting = Environment.GetEnvironmentVariable("MULTIIPFETCH_IPLIST");
+            if (!string.IsNullOrWhiteSpace(ipListSetting))
+            {
+                IpList.Clear();
+                foreach (var url in ipListSetting!.Split(','))
+                    IpList.Add(url.Trim());
+            }
             BuildDeviceGrid();
         }
 
