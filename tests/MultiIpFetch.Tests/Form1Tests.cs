@@ -14,7 +14,7 @@ using Xunit;
 
 namespace MultiIpFetch.Tests
 {
-    /// <summary>An IO device on 127.0.0.1 for one test: answers each GET with Status and Body after Delay.</summary>
+    /// <summary>An IO device on 127.0.0.1 for one test: answers each GET with Status and Body after DelayMs.</summary>
     sealed class Device : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
