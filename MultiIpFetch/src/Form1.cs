@@ -178,10 +178,10 @@ namespace MultiIpFetch
                     devGroup.Controls.Add(varLabel);
 
 
-                    for (int dur = 0; dur < 8; dur++)
+                    for (int bit = 0; bit < 8; bit++)
                     {
                         // The last column is at 46 + 7*38 = 312, which fits inside BlockWidth 360.
-                        int lx = DeviceStartX + dur * DeviceLedSpacingX;
+                        int lx = DeviceStartX + bit * DeviceLedSpacingX;
                         int ly = DeviceStartY + v * DeviceGroupSpacingY;
 
                         var lbl = new Label
@@ -260,14 +260,14 @@ namespace MultiIpFetch
             {
                 // A missing variable turns all 8 of its LEDs off.
                 string? bits = variables != null && variables.TryGetValue(VarNames[v], out var b) ? b : null;
-                for (int dur = 0; dur < 8; dur++)
+                for (int bit = 0; bit < 8; bit++)
                 {
-                    // This must match the ledIndex order in BuildDeviceGrid, which is v * 8 + dur.
-                    int ledIdx = v * 8 + dur;
-                    // Bits are read right to left, so dur 0 is the last character. With "0101",
+                    // This must match the ledIndex order in BuildDeviceGrid, which is v * 8 + bit.
+                    int ledIdx = v * 8 + bit;
+                    // Bits are read right to left, so bit 0 is the last character. With "0101",
                     // LEDs 0 and 2 light and 1 and 3 stay off. LEDs 4-7 are off because the string
                     // is shorter than 8. Only the last 8 characters of a longer string are used.
-                    bool on = bits != null && dur < bits.Length && bits[bits.Length - 1 - dur] == '1';
+                    bool on = bits != null && bit < bits.Length && bits[bits.Length - 1 - bit] == '1';
                     SetLedState(leds[ledIdx], on);
                 }
             }
